@@ -114,6 +114,8 @@ namespace testnetcore
                                 }
                                 break;
                             case 2:
+                                Client1.Inbox.Open(FolderAccess.ReadWrite,CancellationToken.None);
+                                Client1.Inbox.Expunge();
                                 break;
                             default:
                                 Console.Clear();
