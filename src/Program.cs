@@ -181,10 +181,6 @@ namespace testnetcore
         static void Expunge_all_INBOX(ImapClient Client) //TESTOOWA FUNKCJA KASOWANIA WSZYSTKICH WIADOMOŚCI PRZEZ USUNIĘCIE WSZYSTKICH UID Z FOLDERU
         {
             Client.Inbox.Open(FolderAccess.ReadWrite,CancellationToken.None);
-            foreach (var uid in Client.Inbox.Search(SearchQuery.All))
-            {
-                Client.Inbox.AddFlags(uid,MessageFlags.Deleted,true);
-            }
             Console.WriteLine("Na pewno usunąć wszystkie wiadomości z folderu INBOX?");
             Console.WriteLine("T - tak, N - nie");
             string  sure=Console.ReadLine();
@@ -192,6 +188,10 @@ namespace testnetcore
 
             if(sure == "T" || sure=="t")
             {
+            foreach (var uid in Client.Inbox.Search(SearchQuery.All))
+            {
+                Client.Inbox.AddFlags(uid,MessageFlags.Deleted,true);
+            }
             Client.Inbox.Expunge();
             }
            

@@ -162,17 +162,22 @@ namespace testnetcore.Tests
         }
 
         [Fact]
-        public void AfterNoNothingIsExpungedUntilTheDeletedAreExpunged()
+        public void AfterNoNothingIsFlaggedAndOnlyTheFlaggedAreExpunged()
         {
             Run run = new Run("1", "T", "2", "3", "1", "1", "N");
             run.WaitForMenu(2);
-            Assert.Equal(new[] { "Pierwsza Seen, Deleted", "Druga Deleted" }, OnServer("INBOX"));
+            Assert.Equal(new[] { "Pierwsza Seen", "Druga None" }, OnServer("INBOX"));
 
+            using (ImapClient Client = Connect())
+            {
+                Client.Inbox.Open(FolderAccess.ReadWrite);
+                Client.Inbox.AddFlags(1, MessageFlags.Deleted, true);
+            }
             run.Type("2", "2");
             run.WaitForMenu(3);
             run.Quit();
 
-            Assert.Empty(OnServer("INBOX"));
+            Assert.Equal(new[] { "Pierwsza Seen" }, OnServer("INBOX"));
             Assert.Equal(new[] { "W podfolderze None" }, OnServer("INBOX/Sub"));
         }
 
