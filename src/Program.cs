@@ -225,7 +225,8 @@ namespace testnetcore
                     var Folder = Client.Inbox.GetSubfolders(true);
                     foreach (var folder in Folder) 
                     { 
-                         folder.Open(FolderAccess.ReadWrite);
+                         if(!folder.Exists) continue;
+                         try { folder.Open(FolderAccess.ReadWrite); } catch (ImapCommandException) { continue; }
                          if(folder.IsOpen && folder.Count > 0)
                          {
                               foreach (UniqueId uid in folder.Search(SearchQuery.All)) 
@@ -298,9 +299,10 @@ namespace testnetcore
                      if(folder.Exists)
                      {
                                Console.WriteLine(folder);
-                               folder.Open(FolderAccess.ReadWrite);
+                               try { folder.Open(FolderAccess.ReadWrite); } catch (ImapCommandException) { continue; }
 
                         }
+                     else continue;
 
                      
                      IList<UniqueId> UID = folder.Search(SearchQuery.All);
@@ -376,9 +378,10 @@ namespace testnetcore
                      if(folder.Exists)
                      {
                                Console.WriteLine(folder);
-                               folder.Open(FolderAccess.ReadWrite);
+                               try { folder.Open(FolderAccess.ReadWrite); } catch (ImapCommandException) { continue; }
 
                         }
+                     else continue;
 
                      
                      IList<UniqueId> uids= folder.Search(SearchQuery.All);

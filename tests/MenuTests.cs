@@ -114,6 +114,14 @@ namespace testnetcore.Tests
         [Fact]
         public void TestVersionLoadsListAndCountsUnread()
         {
+            using (ImapClient Client = Connect()) // subscribed subfolders that cannot be opened are passed over
+            {
+                IMailFolder noSelect = Client.Inbox.GetSubfolders(false).FirstOrDefault(f => f.Name == "NoSelect") ?? Client.Inbox.Create("NoSelect", false);
+                noSelect.Subscribe();
+                IMailFolder gone = Client.Inbox.Create("Gone", true);
+                gone.Subscribe();
+                gone.Delete();
+            }
             string output = new Run("1", "T").Quit();
 
             Assert.Contains("Połączono", output);
