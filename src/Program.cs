@@ -204,12 +204,19 @@ namespace testnetcore
                 Console.WriteLine("INDEX:"+item.indexofmail+" ... "+item.Title);
             }
             Console.WriteLine("Wybierz numer INDEXU, ta wiadomośc zostanie usunięta");
-            int index= Convert.ToInt32(Console.ReadLine());
+            int.TryParse(Console.ReadLine(), out int index);
+            Mails chosen = List.FirstOrDefault(item => item.FolderName=="INBOX" && item.indexofmail==index);
+            if (chosen == null)
+            {
+                Console.WriteLine("Nie ma wiadomości o takim INDEXIE");
+                return;
+            }
             Client.Inbox.Open(FolderAccess.ReadWrite,CancellationToken.None);
-            Client.Inbox.AddFlags(List[index-1].uid,MessageFlags.Deleted,true);
+            Client.Inbox.AddFlags(chosen.uid,MessageFlags.Deleted,true);
            
-           Console.WriteLine(List[index-1].Title);
-            Client.Inbox.Expunge();
+           Console.WriteLine(chosen.Title);
+            Client.Inbox.Expunge(new[] { chosen.uid });
+            List.Remove(chosen);
            
             
         }

@@ -142,9 +142,10 @@ namespace testnetcore.Tests
         [Fact]
         public void DeletesTheChosenMessage()
         {
-            string output = new Run("1", "T", "2", "1", "2").Quit();
+            string output = new Run("1", "T", "2", "1", "3", "2", "1", "2").Quit();
 
             Assert.Contains("INDEX:2 ... Druga", output);
+            Assert.Contains("Nie ma wiadomości o takim INDEXIE", output); // 3 is the subfolder's message
             Assert.DoesNotContain("INDEX:3", output);
             Assert.Equal(new[] { "Pierwsza Seen" }, OnServer("INBOX"));
             Assert.Single(OnServer("INBOX/Sub"));
