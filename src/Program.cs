@@ -32,7 +32,7 @@ namespace testnetcore
             string password="<password>"; 
             
             Console.WriteLine("Wersja testowa - 1 \nLogowanie do mojego IMAP - 2");
-            if(Convert.ToInt32(Console.ReadLine()) == 2 ) 
+            if(int.TryParse(Console.ReadLine(), out int wersja) && wersja == 2 ) 
             {
                 Console.WriteLine("Podaj adres IMAP:");
                 Host = Console.ReadLine();
@@ -80,7 +80,7 @@ namespace testnetcore
                         Console.WriteLine("3.Masowe Kasowanie wiadomości...");
                         Console.WriteLine("9.Powrót");
                         
-                        inner_menu =Convert.ToInt32(Console.ReadLine());
+                        int.TryParse(Console.ReadLine(), out inner_menu);
                         switch (inner_menu)
                         {
                             case 1:
@@ -90,14 +90,14 @@ namespace testnetcore
                                 Console.WriteLine("1.Kasowanie wszystkich wiadomości w folderze...");
                                 Console.WriteLine("9. Powrót");
 
-                                inner_menu = Convert.ToInt32(Console.ReadLine());
+                                int.TryParse(Console.ReadLine(), out inner_menu);
                                 
                                 switch (inner_menu)
                                 {
                                     case 1:
                                         Console.WriteLine("1. INBOX");
                                         Console.WriteLine("9. Powrót");
-                                        inner_menu = Convert.ToInt32(Console.ReadLine());
+                                        int.TryParse(Console.ReadLine(), out inner_menu);
                                         switch (inner_menu)
                                     {
                                         case 1:

@@ -152,10 +152,10 @@ namespace testnetcore.Tests
         }
 
         [Fact]
-        public void NineGoesBackAndChangesNothing()
+        public void NineOrNoNumberGoesBackAndChangesNothing()
         {
-            Run run = new Run("1", "T", "2", "9", "2", "3", "9", "2", "3", "1", "9");
-            run.WaitForMenu(4);
+            Run run = new Run("", "T", "2", "9", "2", "3", "9", "2", "3", "1", "9", "2", "", "2", "3", "", "2", "3", "1", "x");
+            run.WaitForMenu(7);
             run.Quit();
 
             Assert.Equal(new[] { "Pierwsza Seen", "Druga None" }, OnServer("INBOX"));
