@@ -49,8 +49,15 @@ namespace testnetcore
             bool exit =true;
             ImapClient Client1 = new ImapClient ();
 
-            Client1.Connect(Host,Port,MailKit.Security.SecureSocketOptions.SslOnConnect);//pozwala połączyć się z serwerem 
-            Client1.Authenticate(Login, password);//Autenyfikuje użytkownika 
+            try
+            {
+                Client1.Connect(Host,Port,MailKit.Security.SecureSocketOptions.SslOnConnect);//pozwala połączyć się z serwerem 
+                Client1.Authenticate(Login, password);//Autenyfikuje użytkownika 
+            }
+            catch (Exception e) when (e is MailKit.Security.AuthenticationException || e is System.Net.Sockets.SocketException)
+            {
+                Console.WriteLine(e.Message);
+            }
 
             List<Mails> Mail_List = new List<Mails>(); //LISTA WSZYSTKICH MAILI
 
@@ -138,7 +145,7 @@ namespace testnetcore
             }
           
            
-            if (Client1.IsConnected) //PO TEŚCIE POŁĄCZENIA 
+            if (Client1.IsAuthenticated) //PO TEŚCIE POŁĄCZENIA 
             {
                 Console.WriteLine("Połączono");
                 Client1.Inbox.Open(FolderAccess.ReadWrite ,CancellationToken.None); // UŻYCIE FOLDERU INBOX

@@ -137,6 +137,7 @@ namespace testnetcore.Tests
             Assert.Contains("Pierwsza 0 index:1 Nazwa folderu INBOX\n", output);
             Assert.Contains("Druga 1 index:2 Nazwa folderu INBOX\n", output);
             Assert.Contains("W podfolderze 1 index:3 Nazwa folderu INBOX/Sub\n", output);
+            Assert.Contains("Nie udało się", new Run("2", "localhost", "user", "złe hasło").Quit());
         }
 
         [Fact]
