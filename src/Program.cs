@@ -74,6 +74,7 @@ namespace testnetcore
                 switch (menu)
                 {
 
+                    case null:
                     case "q":
                         exit = false;
                         break;

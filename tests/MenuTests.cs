@@ -103,6 +103,12 @@ namespace testnetcore.Tests
             public string Quit()
             {
                 Type("q");
+                return End();
+            }
+
+            public string End() // the end of the input ends the program as q does
+            {
+                process.StandardInput.Close();
                 if (!process.WaitForExit(30000))
                     process.Kill();
                 process.WaitForExit();
@@ -157,7 +163,7 @@ namespace testnetcore.Tests
         {
             Run run = new Run("", "T", "2", "9", "2", "3", "9", "2", "3", "1", "9", "2", "", "2", "3", "", "2", "3", "1", "x");
             run.WaitForMenu(7);
-            run.Quit();
+            run.End();
 
             Assert.Equal(new[] { "Pierwsza Seen", "Druga None" }, OnServer("INBOX"));
         }
