@@ -180,7 +180,7 @@ namespace testnetcore
             int count = 0;
             foreach (Mails message in MailList)
             {
-                if (message.seen == 1)
+                if (message.seen == (int)Seen.Nowa)
                     count=count+1;
             }
             Console.WriteLine("Twoja skrzyna ma: "+all+" wiadomości, w tym: "+count+" niewyświetlonych wiadomości");
@@ -279,7 +279,7 @@ namespace testnetcore
                            {
                                Title = message.Subject,
                                uid = summary.UniqueId,
-                               seen = 0,
+                               seen = (int)Seen.Wyswietlona,
                                FolderName=summary.Folder.FullName,
                                indexofmail=index
                            }) ;
@@ -293,7 +293,7 @@ namespace testnetcore
                             {
                                 Title = message.Subject,
                                 uid = summary.UniqueId,
-                                seen = 1,
+                                seen = (int)Seen.Nowa,
                                 FolderName=summary.Folder.FullName,
                                 indexofmail=index
                             });
@@ -334,7 +334,7 @@ namespace testnetcore
                                 {
                                     Title = message.Subject,
                                     uid = summary.UniqueId,
-                                    seen = 0,
+                                    seen = (int)Seen.Wyswietlona,
                                     FolderName=summary.Folder.FullName,
                                     indexofmail=index
                                 }) ;
@@ -348,7 +348,7 @@ namespace testnetcore
                                  {
                                      Title = message.Subject,
                                      uid = summary.UniqueId,
-                                     seen = 1,
+                                     seen = (int)Seen.Nowa,
                                      FolderName=summary.Folder.FullName,
                                      indexofmail=index
                                  });
