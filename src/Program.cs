@@ -302,7 +302,6 @@ namespace testnetcore
                         }
 
                     }
-                            System.Threading.CancellationToken ct = default(System.Threading.CancellationToken);
 
 
                 var Folder = Client.Inbox.GetSubfolders(true);
@@ -322,7 +321,7 @@ namespace testnetcore
                      
                      IList<UniqueId> UID = folder.Search(SearchQuery.All);
 
-                foreach (var summary in folder.Fetch(UID, MessageSummaryItems.Flags, ct))
+                foreach (var summary in folder.Fetch(UID, MessageSummaryItems.Flags))
                 {
                             Console.WriteLine();
                              index++;
