@@ -247,7 +247,7 @@ namespace testnetcore
                               foreach (UniqueId uid in folder.Search(SearchQuery.All)) 
                               { 
                                  var message = folder.GetMessage(uid); 
-                                 Console.WriteLine("[["+"FOLDER]"+folder+"]:   "+message.Subject+" "+message.Date); 
+                                 Console.WriteLine("[[FOLDER]"+folder+"]:   "+message.Subject+" "+message.Date); 
 
                               }
 
