@@ -46,7 +46,7 @@ namespace testnetcore
            
 
             int inner_menu;
-            bool exit =true;
+            bool running =true;
             ImapClient Client1 = new ImapClient ();
 
             try
@@ -76,7 +76,7 @@ namespace testnetcore
 
                     case null:
                     case "q":
-                        exit = false;
+                        running = false;
                         break;
                     case "1":
                         lista(Mail_List, 1);
@@ -159,7 +159,7 @@ namespace testnetcore
                 if(wybor == "T" || wybor =="t") 
                     All_Mails_To_List(ref Mail_List,Client1); //PRZEKAZYWANIE ZMIENNEJ REF 
 
-                while(exit)
+                while(running)
                 {
                     Basic_UI();
                 }
