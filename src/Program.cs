@@ -204,16 +204,16 @@ namespace testnetcore
             }
            
         }
-       static void Delete_Message(ImapClient Client, List<Mails> List)
+       static void Delete_Message(ImapClient Client, List<Mails> MailList)
         {
             
-            foreach (Mails item in List.Where(item => item.FolderName=="INBOX"))
+            foreach (Mails item in MailList.Where(item => item.FolderName=="INBOX"))
             {
                 Console.WriteLine("INDEX:"+item.indexofmail+" ... "+item.Title);
             }
             Console.WriteLine("Wybierz numer INDEXU, ta wiadomośc zostanie usunięta");
             int.TryParse(Console.ReadLine(), out int index);
-            Mails chosen = List.FirstOrDefault(item => item.FolderName=="INBOX" && item.indexofmail==index);
+            Mails chosen = MailList.FirstOrDefault(item => item.FolderName=="INBOX" && item.indexofmail==index);
             if (chosen == null)
             {
                 Console.WriteLine("Nie ma wiadomości o takim INDEXIE");
@@ -224,7 +224,7 @@ namespace testnetcore
            
            Console.WriteLine(chosen.Title);
             Client.Inbox.Expunge(new[] { chosen.uid });
-            List.Remove(chosen);
+            MailList.Remove(chosen);
            
             
         }
@@ -373,10 +373,10 @@ namespace testnetcore
         }
        
         
-        public static void Refresh_List(ref List<Mails> Mails, ImapClient Client)//METODA POSHORĄ - OŚWIEŻENIA LISTY 
+        public static void Refresh_List(ref List<Mails> MailList, ImapClient Client)//METODA POSHORĄ - OŚWIEŻENIA LISTY 
         {
-                Mails.Clear();
-                All_Mails_To_List(ref Mails, Client);
+                MailList.Clear();
+                All_Mails_To_List(ref MailList, Client);
            
         }
         
